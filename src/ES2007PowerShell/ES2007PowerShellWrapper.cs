@@ -748,9 +748,7 @@ namespace ES2007PowerShell
 			}
 			Collection<PSObject> results = ES2007PowerShellWrapper.instance.InvokeCommand("Get-MailboxFolderStatistics", parameters);
 			string[] folders = new string[results.Count];
-			// The step of 2 fills only even indexes, so odd entries stay null; for example, 5
-			// folders give names at 0, 2 and 4.
-			for (int i = 0; i < folders.Length; i += 2)
+			for (int i = 0; i < folders.Length; i++)
 			{
 				folders[i] = results[i].Properties["Name"].Value.ToString();
 			}

@@ -58,6 +58,23 @@ namespace ExchangeStandIn
 	{
 	}
 
+	public class Mailbox
+	{
+		/// <summary>
+		/// The user identity that Enable-Mailbox was given.
+		/// </summary>
+		public string Name { get; set; }
+		public MailboxDatabase Database { get; set; }
+		public List<string> Folders { get; } = new List<string> { "Inbox", "Outbox", "Sent Items", "Deleted Items", "Drafts", "Calendar", "Contacts" };
+		public override string ToString() => Name;
+	}
+
+	public class AddressList
+	{
+		public string Name { get; set; }
+		public DateTime? LastUpdated { get; set; }
+	}
+
 	/// <summary>
 	/// The organization, shared by every runspace of the process.
 	/// </summary>
@@ -69,6 +86,8 @@ namespace ExchangeStandIn
 		};
 		public static readonly List<StorageGroup> StorageGroups = new List<StorageGroup>();
 		public static readonly List<Database> Databases = new List<Database>();
+		public static readonly List<Mailbox> Mailboxes = new List<Mailbox>();
+		public static readonly List<AddressList> AddressLists = new List<AddressList> { new AddressList { Name = @"\Default Offline Address Book" } };
 	}
 
 	internal class AdminSnapIn : PSSnapIn
@@ -109,6 +128,7 @@ namespace ExchangeStandIn
 				Organization.StorageGroups.Add(group);
 				return new[] { group };
 			},
+			["Get-StorageGroup"] = p => Organization.StorageGroups.Where(group => Matches(p.Text("Server"), group.Server.DatabaseGuid, group.Server.Identity)).ToList(),
 			["Move-StorageGroupPath"] = p =>
 			{
 				StorageGroup group = Single(Groups(p.Text("Identity")), p.Text("Identity"));
@@ -128,18 +148,19 @@ namespace ExchangeStandIn
 			},
 			["New-MailboxDatabase"] = p => Add(new MailboxDatabase
 			{
-				Name = p.Text("Name"),
+				// Given Identity, the database to recover, the new one is named as that one.
+				Name = p.Text("Name") ?? OneDatabase<MailboxDatabase>(p.Text("Identity")).Name,
 				OfflineAddressBook = p.Text("OfflineAddressBook"),
 				DefaultPublicFolderDatabase = p.Text("DefaultPublicFolderDatabase"),
 			}, p.Text("StorageGroup")),
 			["New-PublicFolderDatabase"] = p => Add(new PublicFolderDatabase { Name = p.Text("Name") }, p.Text("StorageGroup")),
-			["Get-MailboxDatabase"] = p => Databases<MailboxDatabase>(p),
-			["Get-PublicFolderDatabase"] = p => Databases<PublicFolderDatabase>(p),
+			["Get-MailboxDatabase"] = p => Databases<MailboxDatabase>(p.Text("Identity"), p.Text("StorageGroup")),
+			["Get-PublicFolderDatabase"] = p => Databases<PublicFolderDatabase>(p.Text("Identity"), p.Text("StorageGroup")),
 			["Mount-Database"] = p => SetMounted(p, true),
 			["Dismount-Database"] = p => SetMounted(p, false),
 			["Move-DatabasePath"] = p =>
 			{
-				Database database = Single(Databases<Database>(p), p.Text("Identity"));
+				Database database = OneDatabase<Database>(p.Text("Identity"));
 				if (database.IsMounted)
 				{
 					throw new InvalidOperationException("The database " + database.Identity + " is mounted; dismount it first.");
@@ -149,11 +170,31 @@ namespace ExchangeStandIn
 			},
 			["Set-MailboxDatabase"] = p =>
 			{
-				Single(Databases<MailboxDatabase>(p), p.Text("Identity")).AllowFileRestore = p.Flag("AllowFileRestore");
+				OneDatabase<MailboxDatabase>(p.Text("Identity")).AllowFileRestore = p.Flag("AllowFileRestore");
 				return None;
 			},
-			["Remove-MailboxDatabase"] = p => Remove(Single(Databases<MailboxDatabase>(p), p.Text("Identity"))),
-			["Remove-PublicFolderDatabase"] = p => Remove(Single(Databases<PublicFolderDatabase>(p), p.Text("Identity"))),
+			["Remove-MailboxDatabase"] = p => Remove(OneDatabase<MailboxDatabase>(p.Text("Identity"))),
+			["Remove-PublicFolderDatabase"] = p => Remove(OneDatabase<PublicFolderDatabase>(p.Text("Identity"))),
+			["Enable-Mailbox"] = p =>
+			{
+				string user = p.Text("Identity");
+				MailboxDatabase database = OneDatabase<MailboxDatabase>(p.Text("Database"));
+				if (Organization.Mailboxes.Any(other => Same(other.Name, user)))
+				{
+					throw new InvalidOperationException("The user " + user + " already has a mailbox.");
+				}
+				Mailbox mailbox = new Mailbox { Name = user, Database = database };
+				Organization.Mailboxes.Add(mailbox);
+				return new[] { mailbox };
+			},
+			["Get-Mailbox"] = p => Organization.Mailboxes.Where(mailbox => Matches(p.Text("Database"), mailbox.Database.DatabaseGuid, mailbox.Database.Identity)).ToList(),
+			["Get-MailboxFolderStatistics"] = p => Organization.Mailboxes.Where(mailbox => Same(mailbox.Name, p.Text("Identity")))
+				.SelectMany(mailbox => mailbox.Folders).Select(folder => new { Name = folder }).ToList(),
+			["Update-GlobalAddressList"] = p =>
+			{
+				Single(Organization.AddressLists.Where(list => Same(list.Name, p.Text("Identity"))), p.Text("Identity")).LastUpdated = DateTime.Now;
+				return None;
+			},
 		};
 
 		static string Text(this IDictionary<string, object> parameters, string name) =>
@@ -195,9 +236,11 @@ namespace ExchangeStandIn
 		static IEnumerable<StorageGroup> Groups(string identity) =>
 			Organization.StorageGroups.Where(group => Matches(identity, group.Guid, group.Identity)).ToList();
 
-		static IEnumerable<T> Databases<T>(IDictionary<string, object> p) where T : Database =>
-			Organization.Databases.OfType<T>().Where(database => Matches(p.Text("Identity"), database.DatabaseGuid, database.Identity)
-				&& Matches(p.Text("StorageGroup"), database.StorageGroup.Guid, database.StorageGroup.Identity)).ToList();
+		static IEnumerable<T> Databases<T>(string identity, string storageGroup = null) where T : Database =>
+			Organization.Databases.OfType<T>().Where(database => Matches(identity, database.DatabaseGuid, database.Identity)
+				&& Matches(storageGroup, database.StorageGroup.Guid, database.StorageGroup.Identity)).ToList();
+
+		static T OneDatabase<T>(string identity) where T : Database => Single(Databases<T>(identity), identity);
 
 		static IEnumerable<object> Add(Database database, string storageGroup)
 		{
@@ -214,13 +257,14 @@ namespace ExchangeStandIn
 
 		static IEnumerable<object> SetMounted(IDictionary<string, object> p, bool mounted)
 		{
-			Single(Databases<Database>(p), p.Text("Identity")).IsMounted = mounted;
+			OneDatabase<Database>(p.Text("Identity")).IsMounted = mounted;
 			return None;
 		}
 
 		static IEnumerable<object> Remove(Database database)
 		{
 			Organization.Databases.Remove(database);
+			Organization.Mailboxes.RemoveAll(mailbox => mailbox.Database == database);
 			return None;
 		}
 	}
