@@ -1,6 +1,6 @@
 internal partial class Module1 {
     internal static void LogException(System.Exception exception) {
-        string text = exception.Message;
+        string text = string.Empty;
         text = string.Concat(text, "Exception:\n" + exception.Message);
         text = string.Concat(text, "\nSource:\n" + exception.Source);
         text = string.Concat(text, "\nStackTrace:\n" + exception.StackTrace);
@@ -83,7 +83,9 @@ internal partial class Module1 {
     /// </summary>
     internal static unsafe void WriteToEventLog(string message) {
         try {
-            new System.Diagnostics.EventLog(new string(gr), new string(hr), new string(ik)).WriteEntry(message);
+            using (System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog(new string(gr), new string(hr), new string(ik))) {
+                eventLog.WriteEntry(message);
+            }
         } catch (System.Exception) {
         }
     }
