@@ -48,8 +48,8 @@ namespace ES2007PowerShell
 		}
 
 		/// <summary>
-		/// Disposing closes the runspace shared by the static members but leaves the static
-		/// instance cached, so later static calls reuse this instance with a closed runspace.
+		/// Disposing closes the runspace shared by the static members and drops the static
+		/// instance, so a later static call builds a new one with a runspace of its own.
 		/// </summary>
 		public void Dispose()
 		{
@@ -297,6 +297,7 @@ namespace ES2007PowerShell
 				}
 				ES2007PowerShellWrapper.instance.ES2007RunSpace.Close();
 				RunSpaceOpened = false;
+				ES2007PowerShellWrapper.instance = null;
 				Log.Info("Exchange Runspace closed.");
 			}
 		}
@@ -788,9 +789,9 @@ namespace ES2007PowerShell
 			Collection<PSObject> results = ES2007PowerShellWrapper.instance.InvokeCommand("Get-ExchangeServer", parameters);
 			if (results.Count != 0)
 			{
-				// Reads DatabaseGuid from the server object; Guid.Empty is returned when the
+				// Reads Guid from the server object; Guid.Empty is returned when the
 				// server is not found.
-				return (Guid)results[0].Properties["DatabaseGuid"].Value;
+				return (Guid)results[0].Properties["Guid"].Value;
 			}
 			else
 			{
@@ -807,7 +808,7 @@ namespace ES2007PowerShell
 			{
 				ES2007PowerShellWrapper.instance = new ES2007PowerShellWrapper();
 			}
-			ES2007PowerShellWrapper.instance.InvokeCommand("Update-GlobalAddressList", parameters);
+			ES2007PowerShellWrapper.instance.InvokeCommand("Update-OfflineAddressBook", parameters);
 		}
 
 		public static void RemoveStorageGroup(string serverName, string groupName)

@@ -14,10 +14,7 @@ namespace ExchangeStandIn
 	{
 		public string Name { get; set; }
 		public string DataPath { get; set; }
-		/// <summary>
-		/// The server's GUID, under the name that src/ reads.
-		/// </summary>
-		public Guid DatabaseGuid { get; } = Guid.NewGuid();
+		public Guid Guid { get; } = Guid.NewGuid();
 		public string Identity => Name;
 	}
 
@@ -128,7 +125,7 @@ namespace ExchangeStandIn
 				Organization.StorageGroups.Add(group);
 				return new[] { group };
 			},
-			["Get-StorageGroup"] = p => Organization.StorageGroups.Where(group => Matches(p.Text("Server"), group.Server.DatabaseGuid, group.Server.Identity)).ToList(),
+			["Get-StorageGroup"] = p => Organization.StorageGroups.Where(group => Matches(p.Text("Server"), group.Server.Guid, group.Server.Identity)).ToList(),
 			["Move-StorageGroupPath"] = p =>
 			{
 				StorageGroup group = Single(Groups(p.Text("Identity")), p.Text("Identity"));
@@ -190,7 +187,7 @@ namespace ExchangeStandIn
 			["Get-Mailbox"] = p => Organization.Mailboxes.Where(mailbox => Matches(p.Text("Database"), mailbox.Database.DatabaseGuid, mailbox.Database.Identity)).ToList(),
 			["Get-MailboxFolderStatistics"] = p => Organization.Mailboxes.Where(mailbox => Same(mailbox.Name, p.Text("Identity")))
 				.SelectMany(mailbox => mailbox.Folders).Select(folder => new { Name = folder }).ToList(),
-			["Update-GlobalAddressList"] = p =>
+			["Update-OfflineAddressBook"] = p =>
 			{
 				Single(Organization.AddressLists.Where(list => Same(list.Name, p.Text("Identity"))), p.Text("Identity")).LastUpdated = DateTime.Now;
 				return None;
@@ -231,7 +228,7 @@ namespace ExchangeStandIn
 		}
 
 		static IEnumerable<ExchangeServer> Servers(string identity) =>
-			Organization.Servers.Where(server => Matches(identity, server.DatabaseGuid, server.Identity)).ToList();
+			Organization.Servers.Where(server => Matches(identity, server.Guid, server.Identity)).ToList();
 
 		static IEnumerable<StorageGroup> Groups(string identity) =>
 			Organization.StorageGroups.Where(group => Matches(identity, group.Guid, group.Identity)).ToList();

@@ -60,7 +60,7 @@ public unsafe class Module1Tests : ExchangeTest
 	}
 
 	[Fact]
-	public void CleanupES2007PowerShell_ClosesTheRunspace_AndLaterCallsFail()
+	public void CleanupES2007PowerShell_ClosesTheRunspace_AndLaterCallsOpenANewOne()
 	{
 		// The wrapper's static state is per AppDomain: clean up in one of its own, so that the other tests
 		// keep their open runspace.
@@ -69,7 +69,7 @@ public unsafe class Module1Tests : ExchangeTest
 		{
 			CleanupInOwnDomain cleanup = (CleanupInOwnDomain)domain.CreateInstanceAndUnwrap(
 				typeof(CleanupInOwnDomain).Assembly.FullName, typeof(CleanupInOwnDomain).FullName);
-			Assert.True(cleanup.CallFailsAfterCleanup());
+			Assert.True(cleanup.CallWorksAfterCleanup());
 		}
 		finally
 		{
@@ -82,18 +82,10 @@ public unsafe class Module1Tests : ExchangeTest
 
 public class CleanupInOwnDomain : MarshalByRefObject
 {
-	public bool CallFailsAfterCleanup()
+	public bool CallWorksAfterCleanup()
 	{
 		ES2007PowerShellWrapper.GetDbGuid("NoSuchDatabase");
 		Module1.CleanupES2007PowerShell();
-		try
-		{
-			ES2007PowerShellWrapper.GetDbGuid("NoSuchDatabase");
-			return false;
-		}
-		catch (InvalidOperationException)
-		{
-			return true;
-		}
+		return ES2007PowerShellWrapper.GetDbGuid("NoSuchDatabase") == Guid.Empty;
 	}
 }

@@ -40,7 +40,7 @@ public class WrapperMailboxTests : ExchangeTest
 	{
 		ExchangeServer server = Organization.Servers.Single();
 		Assert.Equal(server.DataPath, GetMailboxDataPath(Server));
-		Assert.Equal(server.DatabaseGuid, GetServerGuid(Server));
+		Assert.Equal(server.Guid, GetServerGuid(Server));
 		Assert.Equal("", GetMailboxDataPath("NoSuchServer"));
 		Assert.Equal(Guid.Empty, GetServerGuid("NoSuchServer"));
 	}
