@@ -235,10 +235,10 @@ namespace ES2007PowerShell
 			CommandParameter identity = new CommandParameter("Identity", dbIdentity);
 			// The same Identity/IncludeDatabaseLastFullBackup array is reused for the public
 			// folder lookup, so both cmdlets must accept both parameters.
-			CommandParameter isMounted = new CommandParameter("IncludeDatabaseLastFullBackup");			
+			CommandParameter includeDatabaseLastFullBackup = new CommandParameter("IncludeDatabaseLastFullBackup");			
 			CommandParameter[] parameters = new CommandParameter[2];
 			parameters[0] = identity;
-			parameters[1] = isMounted;
+			parameters[1] = includeDatabaseLastFullBackup;
 
 			if (ES2007PowerShellWrapper.instance == null)
 			{
@@ -319,11 +319,11 @@ namespace ES2007PowerShell
 
 			parameters = new CommandParameter[paramArrayLen];
 			
-			CommandParameter identity = new CommandParameter("Name", groupName);
+			CommandParameter name = new CommandParameter("Name", groupName);
 			CommandParameter server = new CommandParameter("Server", serverName);
 			CommandParameter circularLog = new CommandParameter("CircularLogEnabled", circularLogEnabled);
 
-			parameters[0] = identity;
+			parameters[0] = name;
 			parameters[1] = server;
 			parameters[2] = circularLog;
 
@@ -428,12 +428,10 @@ namespace ES2007PowerShell
 				paramArrayLen ++;
 
 			parameters = new CommandParameter[paramArrayLen];
-			// Despite the variable names, this is the database name and "server\\group" is the
-			// storage group identity.
-			CommandParameter storageGroup = new CommandParameter("Name", databaseName);
+			CommandParameter name = new CommandParameter("Name", databaseName);
 			CommandParameter storageGroupIdentity = new CommandParameter("StorageGroup",
 				serverName + @"\" + groupName);
-			parameters[0] = storageGroup;
+			parameters[0] = name;
 			parameters[1] = storageGroupIdentity;
 
 			int index = 2;
@@ -463,9 +461,9 @@ namespace ES2007PowerShell
 			int paramArrayLen = 2;
 
 			parameters = new CommandParameter[paramArrayLen];
-			CommandParameter storageGroup = new CommandParameter("Name", databaseName);
+			CommandParameter name = new CommandParameter("Name", databaseName);
 			CommandParameter storageGroupIdentity = new CommandParameter("StorageGroup", serverName + @"\" + groupName);
-			parameters[0] = storageGroup;
+			parameters[0] = name;
 			parameters[1] = storageGroupIdentity;
 
 			if (ES2007PowerShellWrapper.instance == null)
@@ -582,9 +580,9 @@ namespace ES2007PowerShell
 		/// </summary>
 		public static string[] GetStorageGroupDatabases(string storageGroupName)
 		{
-			CommandParameter identity = new CommandParameter("StorageGroup", storageGroupName);
+			CommandParameter storageGroup = new CommandParameter("StorageGroup", storageGroupName);
 			CommandParameter[] parameters = new CommandParameter[1];
-			parameters[0] = identity;
+			parameters[0] = storageGroup;
 			if (ES2007PowerShellWrapper.instance == null)
 			{
 				ES2007PowerShellWrapper.instance = new ES2007PowerShellWrapper();
@@ -851,7 +849,7 @@ namespace ES2007PowerShell
 				return false;
 			}
 
-			CommandParameter identity = new CommandParameter(
+			CommandParameter server = new CommandParameter(
 				"Server", serverName);
 			CommandParameter name = new CommandParameter(
 				"Name", groupName);			
@@ -859,7 +857,7 @@ namespace ES2007PowerShell
 				"Recovery");
 
 			CommandParameter[] parameters = new CommandParameter[3];
-			parameters[0] = identity;
+			parameters[0] = server;
 			parameters[1] = name;
 			parameters[2] = recovery;
 			
@@ -906,9 +904,9 @@ namespace ES2007PowerShell
 		// @see http://technet.microsoft.com/en-us/library/ms701407.aspx
 		public static string GetRecoveryStorageGroupName(string serverName)
 		{
-			CommandParameter identity = new CommandParameter("Server", serverName);
+			CommandParameter server = new CommandParameter("Server", serverName);
 			CommandParameter[] parameters = new CommandParameter[1];
-			parameters[0] = identity;
+			parameters[0] = server;
 
 			if (ES2007PowerShellWrapper.instance == null)
 			{
