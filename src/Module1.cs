@@ -1,9 +1,9 @@
 internal partial class Module1 {
     internal static void LogException(System.Exception exception) {
         string text = string.Empty;
-        text = string.Concat(text, "Exception:\n" + exception.Message);
-        text = string.Concat(text, "\nSource:\n" + exception.Source);
-        text = string.Concat(text, "\nStackTrace:\n" + exception.StackTrace);
+        text += "Exception:\n" + exception.Message;
+        text += "\nSource:\n" + exception.Source;
+        text += "\nStackTrace:\n" + exception.StackTrace;
         WriteToEventLog(text);
     }
     /// <summary>

@@ -254,19 +254,9 @@ namespace ES2007PowerShell
 				results = ES2007PowerShellWrapper.instance.InvokeCommand("Get-PublicFolderDatabase", parameters);
 			}
 
-			int result;
 			// Only the first match is read; the cast throws if IsMounted is missing or is not a
 			// bool.
-			if (results.Count != 0 && (bool)(results[0].Properties["IsMounted"]).Value)
-			{
-				result = 1;
-			}
-			else
-			{
-				result = 0;
-			}
-			
-			return result != 0;
+			return results.Count != 0 && (bool)results[0].Properties["IsMounted"].Value;
 		}
 		#endregion
 		
@@ -708,7 +698,7 @@ namespace ES2007PowerShell
 
 			// The cast throws if the property is null, which may happen for a database that has
 			// never had a full backup.
-			DateTime lastFullBackupTime = ((DateTime)(results[0].Properties["DatabaseLastFullBackup"].Value));			
+			DateTime lastFullBackupTime = (DateTime)results[0].Properties["DatabaseLastFullBackup"].Value;
 			
 			return lastFullBackupTime.ToFileTime();
 		}
