@@ -5,7 +5,7 @@ using ES2007PowerShell;
 using Xunit;
 
 /// <summary>
-/// Jobs 15 to 18: the native agent's entry points, with pointers as the agent passes them.
+/// The native agent's entry points, with pointers as the agent passes them.
 /// </summary>
 public unsafe class Module1Tests : ExchangeTest
 {

@@ -5,7 +5,7 @@ using Xunit;
 using static ES2007PowerShell.ES2007PowerShellWrapper;
 
 /// <summary>
-/// Jobs 10 to 14: mailboxes, backup time, server, address book and the recovery storage group.
+/// Mailboxes, backup time, server, address book and the recovery storage group.
 /// </summary>
 public class WrapperMailboxTests : ExchangeTest
 {

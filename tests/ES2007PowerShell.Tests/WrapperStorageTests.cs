@@ -6,7 +6,7 @@ using Xunit;
 using static ES2007PowerShell.ES2007PowerShellWrapper;
 
 /// <summary>
-/// Jobs 1 to 9: storage groups and databases through ES2007PowerShellWrapper.
+/// Storage groups and databases through ES2007PowerShellWrapper.
 /// </summary>
 public class WrapperStorageTests : ExchangeTest
 {
